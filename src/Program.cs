@@ -165,7 +165,7 @@ internal sealed class InstallerForm : Form
                 case "close": Close(); break;
                 // Releasing capture and sending WM_NCLBUTTONDOWN with HTCAPTION (0xA1, 2) lets the
                 // borderless window be dragged from the web page.
-                case "drag": ReleaseCapture(); SendMessage(Handle, 0xA1, 2, IntPtr.Zero); break;
+                case "drag": ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); break;
                 case "browse": BrowseInstallDirectory(root); break;
                 case "install": await InstallAsync(root); break;
                 // Closing is safe here because launch only happens after install finished, so
@@ -185,8 +185,7 @@ internal sealed class InstallerForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Selecciona la carpeta de instalación de CashAudit",
-            UseDescriptionForTitle = true,
-            InitialDirectory = Directory.Exists(current) ? current : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
+            SelectedPath = Directory.Exists(current) ? current : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
             _ = SendAsync(new { type = "directorySelected", value = NormalizeInstallDirectory(dialog.SelectedPath) });
@@ -285,7 +284,7 @@ internal sealed class InstallerForm : Form
 
     private static async Task<string> ExtractEngineAsync(string sourcePath, string destinationDirectory)
     {
-        await using var source = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var source = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         // Trailer layout, from file end backwards: SHA-256 hash (32 bytes), then engine length (8
         // bytes, little-endian), then the 16-byte marker; the engine bytes sit directly before the
         // hash. 16 + 8 + 32 = 56 bytes.
@@ -316,7 +315,7 @@ internal sealed class InstallerForm : Form
         // Writing to a .partial file and moving it only after the hash matches means a truncated
         // or corrupt extraction never leaves a CashAudit-Engine.exe in the cache.
         string temporaryPath = enginePath + ".partial";
-        await using (var destination = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
+        using (var destination = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
         using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {
             var buffer = new byte[1024 * 1024];
