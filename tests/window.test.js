@@ -1,0 +1,31 @@
+const test = require('node:test');
+const assert = require('node:assert');
+const path = require('node:path');
+const { spawnSync } = require('node:child_process');
+const { sandbox, launch, until, running } = require('./helpers');
+
+test('start shows the version and the default folder', async (t) => {
+  const { page } = await launch(t, sandbox().env);
+  assert.strictEqual(await page.locator('#version').textContent(), 'v1.0.0');
+  assert.strictEqual(await page.locator('#installDirectory').inputValue(), 'Quametec/CashAudit');
+});
+
+test('"Examinar…" puts the normalized folder into the field', async (t) => {
+  const { env } = sandbox();
+  const { page } = await launch(t, env);
+  await page.locator('#installDirectory').fill(env.HOME);
+  await page.getByText('Examinar…').click();
+  // Mono's folder dialog opens at the field's folder; its OK button accepts it.
+  const ok = await until(() => spawnSync('xdotool', ['search', '--name', '^OK$']).stdout.toString().trim(), 'the folder dialog');
+  spawnSync('xdotool', ['mousemove', '--window', ok.split('\n')[0], '10', '10', 'click', '1']);
+  await until(async () => (await page.locator('#installDirectory').inputValue()) !== env.HOME, 'directorySelected');
+  assert.strictEqual(await page.locator('#installDirectory').inputValue(), path.join(env.HOME, 'Quametec\\CashAudit'));
+});
+
+test('close ends the installer and its Chromium', async (t) => {
+  const { env } = sandbox();
+  const { exited, page } = await launch(t, env);
+  await page.locator('#close').click();
+  assert.strictEqual(await exited, 0);
+  await until(() => !running(env.XDG_DATA_HOME), 'Chromium to end');
+});
