@@ -15,10 +15,13 @@ test('"Examinar…" puts the normalized folder into the field', async (t) => {
   const { page } = await launch(t, env);
   await page.locator('#installDirectory').fill(env.HOME);
   await page.getByText('Examinar…').click();
-  // Mono's folder dialog opens at the field's folder; its OK button accepts it.
-  const ok = await until(() => spawnSync('xdotool', ['search', '--name', '^OK$']).stdout.toString().trim(), 'the folder dialog');
-  spawnSync('xdotool', ['mousemove', '--window', ok.split('\n')[0], '10', '10', 'click', '1']);
-  await until(async () => (await page.locator('#installDirectory').inputValue()) !== env.HOME, 'directorySelected');
+  // Mono's folder dialog opens at the field's folder; its OK button accepts it, clicked until it
+  // has been shown and taken the click.
+  await until(async () => {
+    const ok = spawnSync('xdotool', ['search', '--onlyvisible', '--name', '^OK$']).stdout.toString().split('\n')[0];
+    if (ok) spawnSync('xdotool', ['mousemove', '--window', ok, '10', '10', 'click', '1']);
+    return (await page.locator('#installDirectory').inputValue()) !== env.HOME;
+  }, 'directorySelected');
   assert.strictEqual(await page.locator('#installDirectory').inputValue(), path.join(env.HOME, 'Quametec\\CashAudit'));
 });
 
