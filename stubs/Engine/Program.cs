@@ -21,7 +21,7 @@ internal static class Program
         }
 
         string Switch(string name) => args.Where(a => a.StartsWith("/" + name + "=", StringComparison.OrdinalIgnoreCase))
-            .Select(a => a.Substring(name.Length + 2).Trim('"')).LastOrDefault() ?? "";
+            .Select(a => a.Substring(name.Length + 2)).LastOrDefault() ?? "";
         string log = Switch("LOG"), directory = Switch("DIR"), tasks = Switch("TASKS");
         if (log.Length > 0)
         {

@@ -11,7 +11,7 @@ public sealed class CoreWebView2Environment
     internal string? UserDataFolder { get; }
 
     /// <summary>Chromium's version; throws where chromium is not installed.</summary>
-    public static string GetAvailableBrowserVersionString(string? browserExecutableFolder = null)
+    public static string GetAvailableBrowserVersionString()
     {
         using var process = Process.Start(new ProcessStartInfo("chromium", "--version") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         string output = process.StandardOutput.ReadToEnd();
