@@ -13,16 +13,19 @@ test('start shows the version and the default folder', async (t) => {
 test('"Examinar…" puts the normalized folder into the field', async (t) => {
   const { env } = sandbox();
   const { page } = await launch(t, env);
-  await page.locator('#installDirectory').fill(env.HOME);
-  await page.getByText('Examinar…').click();
-  // Mono's folder dialog opens at the field's folder; its OK button accepts it, clicked until it
-  // has been shown and taken the click.
-  await until(async () => {
-    const ok = spawnSync('xdotool', ['search', '--onlyvisible', '--name', '^OK$']).stdout.toString().split('\n')[0];
-    if (ok) spawnSync('xdotool', ['mousemove', '--window', ok, '10', '10', 'click', '1']);
-    return (await page.locator('#installDirectory').inputValue()) !== env.HOME;
-  }, 'directorySelected');
-  assert.strictEqual(await page.locator('#installDirectory').inputValue(), path.join(env.HOME, 'Quametec\\CashAudit'));
+  // The home folder and a bare root each get Quametec\CashAudit under them.
+  for (const folder of [env.HOME, '/']) {
+    await page.locator('#installDirectory').fill(folder);
+    await page.getByText('Examinar…').click();
+    // Mono's folder dialog opens at the field's folder; its OK button accepts it, clicked until it
+    // has been shown and taken the click.
+    await until(async () => {
+      const ok = spawnSync('xdotool', ['search', '--onlyvisible', '--name', '^OK$']).stdout.toString().split('\n')[0];
+      if (ok) spawnSync('xdotool', ['mousemove', '--window', ok, '10', '10', 'click', '1']);
+      return (await page.locator('#installDirectory').inputValue()) !== folder || (await page.locator('#status').textContent());
+    }, 'directorySelected');
+    assert.strictEqual(await page.locator('#installDirectory').inputValue(), path.join(folder, 'Quametec\\CashAudit'));
+  }
 });
 
 test('close ends the installer and its Chromium', async (t) => {
