@@ -446,7 +446,7 @@ internal sealed class InstallerForm : Form
 
     private void LaunchInstalledAssistant()
     {
-        string executable = Path.Combine(string.IsNullOrWhiteSpace(installedDirectory) ? InstalledPath() : installedDirectory!, "CashAudit.exe");
+        string executable = Path.Combine(string.IsNullOrWhiteSpace(installedDirectory) ? InstalledPath() : installedDirectory, "CashAudit.exe");
         if (File.Exists(executable))
             Process.Start(new ProcessStartInfo(executable) { UseShellExecute = true });
     }
