@@ -360,13 +360,13 @@ internal sealed class InstallerForm : Form
         // Offset of the data directories inside the optional header: 96 for PE32, 112 for PE32+.
         // The preceding 4-byte field is the directory count, which must exceed 4 so the
         // certificate entry (index 4) exists.
-        int optionalHeaderSize = magic switch { 0x10B => 96, 0x20B => 112, _ => throw new InvalidDataException("El formato PE del instalador no es válido.") };
+        int dataDirectoryOffset = magic switch { 0x10B => 96, 0x20B => 112, _ => throw new InvalidDataException("El formato PE del instalador no es válido.") };
         // The declared optional header must hold at least five 8-byte directory entries past that
         // offset.
-        if (declaredOptionalHeaderSize < optionalHeaderSize + 40 || ReadUInt32At(source, optionalHeaderOffset + optionalHeaderSize - 4) <= 4)
+        if (declaredOptionalHeaderSize < dataDirectoryOffset + 40 || ReadUInt32At(source, optionalHeaderOffset + dataDirectoryOffset - 4) <= 4)
             throw new InvalidDataException("El instalador no contiene una tabla de firma válida.");
 
-        long dataDirectory = optionalHeaderOffset + optionalHeaderSize;
+        long dataDirectory = optionalHeaderOffset + dataDirectoryOffset;
         // Entry 4 of the data directory is the certificate table; its offset is a file offset, not
         // an RVA.
         long certificateEntry = dataDirectory + 32;
