@@ -199,8 +199,9 @@ internal sealed class InstallerForm : Form
         // directory.
         if (candidate.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0 || !Path.IsPathFullyQualified(candidate))
             throw new ArgumentException("La carpeta de instalación no es válida.");
-        string fullPath = Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar);
-        string? root = Path.GetPathRoot(Path.GetFullPath(candidate));
+        string untrimmedFullPath = Path.GetFullPath(candidate);
+        string fullPath = untrimmedFullPath.TrimEnd(Path.DirectorySeparatorChar);
+        string? root = Path.GetPathRoot(untrimmedFullPath);
         // A bare drive root such as C:\ gets a Quametec\CashAudit subfolder rather than installing
         // files at the root.
         if (!string.IsNullOrWhiteSpace(root) && fullPath.Equals(root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
